@@ -41,6 +41,333 @@ namespace OBNERO
                 }
             }
 
+            if (flag_to_close_serial)
+            {
+                flag_to_close_serial = false;
+                serialportcloseflag = true;
+            }
+
+            // Модуль перезагружается: раз в секунду пробуем открыть тот же порт
+            if ((waitserialportcount > 0) && !serialportcloseflag && !serialPort1.IsOpen)
+            {
+                waitserialportcount++;
+                if (waitserialportcount % 10 == 0)
+                {
+                    try
+                    {
+                        serialPort1.Open();
+                        waitserialportcount = 0;
+                        send_command(commands.CMD_GET_INFO, 0);
+                    }
+                    catch (Exception ee)
+                    {
+                        Console.WriteLine(ee.Message);
+                    }
+                }
+            }
+
+            if (evrovia_update_process == 1)
+            {
+                try
+                {
+                    foreach (DriveInfo drive in DriveInfo.GetDrives())
+                    {
+                        if (drive.IsReady && drive.VolumeLabel == targetVolumeLabel)
+                        {
+                            File.Copy(sourceFilePath, Path.Combine(drive.RootDirectory.FullName, Path.GetFileName(sourceFilePath)), true);
+                            driveFound = true;
+                            ShowMessage(labelInfo, lang_type == 0 ? "Файл прошивки скопирован на диск " + targetVolumeLabel : "The firmware file was copied to disk " + targetVolumeLabel, 5);
+                            evrovia_update_process = 0;
+                            break;
+                        }
+                    }
+                }
+                catch (Exception ee)
+                {
+                    Console.WriteLine(ee.Message);
+                }
+            }
+
+            // Mono не вызывает DataReceived, поэтому порт опрашивается здесь
+            lock (rx_buffer)
+            {
+                try
+                {
+                    if (serialPort1.IsOpen && (serialPort1.BytesToRead > 0))
+                    {
+                        byte[] data = new byte[serialPort1.BytesToRead];
+                        receive_bytes(data, serialPort1.Read(data, 0, data.Length));
+                    }
+                }
+                catch (Exception ee)
+                {
+                    Console.WriteLine(ee.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Joins the bytes to what is left of earlier reads and hands every whole frame with a
+        /// good crc to parse_frame. A frame whose crc is wrong loses its first byte, so the
+        /// search for 0xDC goes on from the next one.
+        /// </summary>
+        private void receive_bytes(byte[] data, int count)
+        {
+            rx_buffer.AddRange(data.Take(count));
+            while (rx_buffer.Count > 0)
+            {
+                if (rx_buffer[0] != 0xDC)
+                {
+                    rx_buffer.RemoveAt(0);
+                    continue;
+                }
+                if ((rx_buffer.Count < 4) || (rx_buffer.Count < rx_buffer[3] + 5))
+                    break;
+
+                byte[] frame = rx_buffer.Take(rx_buffer[3] + 5).ToArray();
+                if (crc_calc(frame, (byte)(frame.Length - 1)) != frame[frame.Length - 1])
+                {
+                    rx_buffer.RemoveAt(0);
+                    continue;
+                }
+                rx_buffer.RemoveRange(0, frame.Length);
+                insertListBoxItem(listBox1, "RX: " + BitConverter.ToString(frame));
+                parse_frame(frame);
+            }
+        }
+
+        private void parse_frame(byte[] frame)
+        {
+            int len = frame[3];
+            switch ((commands)frame[2])
+            {
+                case commands.CMD_GET_INFO:
+                    device_info.dev_type = frame[4];
+                    device_info.net_addr = frame[5];
+                    device_info.num_prog = BitConverter.ToUInt16(frame, 6);
+                    device_info.bits = frame[8];
+                    device_info.product_date = BitConverter.ToInt32(frame, 9);
+                    device_info.fw_version = Encoding.ASCII.GetString(frame, 17, len - 13);
+
+                    setTextBoxString(TextBoxDevType, device_info.dev_type.ToString());
+                    setTextBoxString(TextBoxNetAddr, device_info.net_addr.ToString());
+                    setTextBoxString(TextBoxProgNum, device_info.num_prog.ToString());
+                    setTextBoxString(TextBoxProductDate, new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(device_info.product_date).ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"));
+                    setTextBoxString(TextBoxSerialNum, BitConverter.ToUInt32(frame, 13).ToString());
+                    setTextBoxString(TextBoxFW, device_info.fw_version);
+                    setCheckBox(checkBoxRAW, (device_info.bits & 0x01) != 0);
+                    setCheckBox(checkBox48, (device_info.bits & 0x02) != 0);
+                    BeginInvoke(new Action<bool>(ButtonsTurnTo), new object[] { true });
+                    BLEElementsTurnTo(true);
+                    break;
+                case commands.CMD_GET_DATA:
+                    setTextBoxString(textBoxRx1, BitConverter.ToUInt32(frame, 4).ToString());
+                    setTextBoxString(textBoxTx1, BitConverter.ToUInt32(frame, 8).ToString());
+                    setTextBoxString(textBoxRx2, BitConverter.ToUInt32(frame, 12).ToString());
+                    setTextBoxString(textBoxTx2, BitConverter.ToUInt32(frame, 16).ToString());
+                    break;
+                case commands.CMD_UPDATE_FW:
+                    update_fw.cmd_rec = frame[2];
+                    update_fw.status_rec = frame[4];
+                    update_fw.offset_rec = BitConverter.ToInt32(frame, 5);
+                    update_fw.isAnsUpdateOK = true;
+                    break;
+                case commands.CMD_TEST_BUS:
+                    setLabelString(labelTestBus, (frame[4] == 0) ? (lang_type == 0 ? "Шина в норме" : "Bus OK")
+                        : (lang_type == 0 ? "Ошибка шины: " : "Bus error: ") + frame[4]);
+                    break;
+                case commands.CMD_GET_BLE_PARAM:
+                    device_info.BLE_Enable = frame[4] != 0;
+                    device_info.BLE_interval = BitConverter.ToUInt32(frame, 5);
+                    device_info.BLE_mask_advert_param = BitConverter.ToUInt64(frame, 9);
+                    device_info.BLE_name = Encoding.ASCII.GetString(frame, 17, len - 13);
+                    setCheckBox(checkBoxEnableBLE, device_info.BLE_Enable);
+                    setTextBoxString(textBoxIntervalBLE, device_info.BLE_interval.ToString());
+                    SetBitmask(checkedListBox1, device_info.BLE_mask_advert_param);
+                    setTextBoxString(textBoxNameBLE, device_info.BLE_name);
+                    break;
+                case commands.CMD_GET_MAC:
+                    device_info.MAC = BitConverter.ToString(frame, 4, 6).Replace('-', ':');
+                    setTextBoxString(textBoxMAC, device_info.MAC);
+                    break;
+                case (commands)34: // CAN_RX
+                    if (log_on)
+                    {
+                        int id = BitConverter.ToInt32(frame, 4);
+                        int bus = ((id >> 30) & 1) + 1;
+                        string line = string.Format(CultureInfo.InvariantCulture, "{0:F3} {1} {2:X8} 8 {3}", (timer_log.ElapsedMilliseconds - timer_log_start) / 1000.0,
+                            bus, id & ~0x60000000, BitConverter.ToString(frame, 8, 8).Replace('-', ' '));
+                        listLog.Add(line);
+                        insertListBoxItem(listBox2, line);
+                        countRecLog++;
+                        if (bus == 1)
+                            countRecLog_1++;
+                        else
+                            countRecLog_2++;
+                        setLabelString(labelCountRec, countRecLog.ToString());
+                        setLabelString(labelCountRec1, countRecLog_1.ToString());
+                        setLabelString(labelCountRec2, countRecLog_2.ToString());
+                        log_stop_time = DateTime.Now;
+                    }
+                    break;
+                default:
+                    // Команда записи выполнена: перечитываем информацию, кроме как во время сохранения настроек
+                    if (save_settings_count == 0)
+                        send_command(commands.CMD_GET_INFO, 0);
+                    break;
+            }
+        }
+
+        private void timer1_Tick(object sender, EventArgs e)
+        {
+            switch (save_settings_count)
+            {
+                case 1:
+                    int prog;
+                    if (Int32.TryParse(TextBoxProgNum.Text, out prog))
+                        send_command(commands.CMD_SET_PROG, prog);
+                    save_settings_count++;
+                    break;
+                case 2:
+                    ButtonSetNetAddr_Click(sender, e);
+                    save_settings_count++;
+                    break;
+                case 3:
+                    send_command(commands.CMD_GET_INFO, 255);
+                    save_settings_count = 0;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// One step a tick: the start command with the file size, then after each answer the next
+        /// fragment from the offset the module reports.
+        /// </summary>
+        private void timer3_Tick(object sender, EventArgs e)
+        {
+            if (update_fw.step == 0)
+            {
+                update_fw.step = 1;
+                update_fw.timeout = 0;
+                update_fw.isAnsUpdateOK = false;
+                update_fw.fragment_size = 128;
+                send_command(commands.CMD_UPDATE_FW, update_fw.fw_size);
+                return;
+            }
+            if (!update_fw.isAnsUpdateOK)
+            {
+                if (++update_fw.timeout > 30)
+                    stop_update_fw("Нет ответа от модуля", "No answer from the module");
+                return;
+            }
+            update_fw.isAnsUpdateOK = false;
+            update_fw.timeout = 0;
+            if (update_fw.status_rec != 0)
+            {
+                stop_update_fw("Ошибка обновления прошивки: " + update_fw.status_rec, "Firmware update error: " + update_fw.status_rec);
+                return;
+            }
+            update_fw.current_size = update_fw.offset_rec;
+            progressBar1.Value = Math.Min(update_fw.current_size, progressBar1.Maximum);
+            if (update_fw.current_size >= update_fw.fw_size)
+            {
+                stop_update_fw("Прошивка обновлена", "Firmware updated");
+                // Модуль перезагружается с новой прошивкой
+                flag_to_close_serial = true;
+                waitserialportcount = 1;
+                return;
+            }
+
+            int size = Math.Min(update_fw.fragment_size, update_fw.fw_size - update_fw.current_size);
+            List<byte> send_buffer = new List<byte>();
+            send_buffer.Add(0xDC); // ID Device: 220
+            send_buffer.Add((byte)device_info.net_addr);
+            send_buffer.Add((byte)commands.CMD_UPDATE_FW);
+            send_buffer.Add((byte)(4 + size));
+            send_buffer.AddRange(BitConverter.GetBytes(update_fw.current_size));
+            send_buffer.AddRange(update_fw.fileData.Skip(update_fw.current_size).Take(size));
+            send_frame(send_buffer);
+        }
+
+        private void stop_update_fw(string text_ru, string text_en)
+        {
+            update_fw.process = false;
+            update_fw.step = 0;
+            timer3.Enabled = false;
+            ButtonUpdateFW.Enabled = true;
+            ShowMessage(labelInfo, lang_type == 0 ? text_ru : text_en, 5);
+        }
+
+        private void ButtonStartTest_Click(object sender, EventArgs e)
+        {
+            if (test_proc_on)
+            {
+                test_proc_on = false;
+                return;
+            }
+            SniffArgs args = new SniffArgs
+            {
+                net_addr = (byte)device_info.net_addr,
+                speed1 = Convert.ToInt32(uiBaudrate.Text),
+                speed2 = Convert.ToInt32(uiBaudrate2.Text),
+                programm = (int)uiProgramNum.Value,
+                extid1 = uiCAN1Type.SelectedIndex + 1,
+                extid2 = uiCAN2Type.SelectedIndex + 1,
+            };
+            test_proc_on = true;
+            new System.Threading.Thread(test_proc) { IsBackground = true }.Start(args);
+        }
+
+        private void ButtonScannerStart_Click(object sender, EventArgs e)
+        {
+            if (log_on)
+            {
+                log_on = false;
+                log_stop_time = DateTime.Now;
+                return;
+            }
+            int speed1 = Convert.ToInt32(comboBoxScannerSpeedBus1.Text);
+            int speed2 = Convert.ToInt32(comboBoxScannerSpeedBus2.Text);
+            send_command(commands.CMD_CHANGE_SPEED, speed1 | speed2 << 16);
+            log_name = DateTime.Now.ToString(@"yyyy-MM-dd HH-mm-ss") + ".trc";
+            if (listLog.Count == 0)
+            {
+                log_start_time = DateTime.Now;
+                timer_log_start = timer_log.ElapsedMilliseconds;
+            }
+            log_on = true;
+        }
+
+        private void buttonReadBLE_Click(object sender, EventArgs e)
+        {
+            send_command(commands.CMD_GET_BLE_PARAM, 0);
+            send_command(commands.CMD_GET_MAC, 0);
+        }
+
+        private void buttonSaveBLE_Click(object sender, EventArgs e)
+        {
+            uint interval;
+            if (!UInt32.TryParse(textBoxIntervalBLE.Text, out interval))
+            {
+                ShowMessage(labelInfo, lang_type == 0 ? "Недопустимое значение интервала" : "Invalid interval value", 5);
+                return;
+            }
+            byte[] name = Encoding.ASCII.GetBytes(textBoxNameBLE.Text);
+            List<byte> send_buffer = new List<byte>();
+            send_buffer.Add(0xDC); // ID Device: 220
+            send_buffer.Add((byte)device_info.net_addr);
+            send_buffer.Add((byte)commands.CMD_SET_BLE_PARAM);
+            send_buffer.Add((byte)(13 + name.Length));
+            send_buffer.Add((byte)(checkBoxEnableBLE.Checked ? 1 : 0));
+            send_buffer.AddRange(BitConverter.GetBytes(interval));
+            send_buffer.AddRange(BitConverter.GetBytes(GetBitmask(checkedListBox1)));
+            send_buffer.AddRange(name);
+            send_frame(send_buffer);
+        }
+
+        private void buttonTestBus_Click(object sender, EventArgs e)
+        {
+            send_command(commands.CMD_TEST_BUS, 0);
         }
                 
 

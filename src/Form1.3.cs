@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Threading;
@@ -221,6 +222,33 @@ namespace OBNERO
         public delegate void setLabelStringDelegate(Label lbl, String str);
         public delegate void setTextBoxStringDelegate(TextBox tbox, String str);
         public delegate void setToolStripTextDelegate(ToolStripStatusLabel ts, String str);
+
+        const int MaxMessages = 20;
+        CANMessage[] messages = new CANMessage[MaxMessages];
+        int messageCount = 0;
+        int lang_type = 1;
+        dev_info device_info;
+        Update_fw update_fw;
+        System.Timers.Timer timer;
+        int timer_ticks = 0;
+        volatile bool serialportcloseflag = false;
+        volatile bool flag_to_close_serial = false;
+        volatile bool zapros_proc_on = false;
+        volatile bool test_proc_on = false;
+        int waitserialportcount = 0;
+        int evrovia_update_process = 0;
+        int save_settings_count = 0;
+        string sourceFilePath = "";
+        string targetVolumeLabel = "EVROVIA";
+        List<string> listLog = new List<string>();
+        string log_name = "";
+        int countRecLog = 0;
+        int countRecLog_1 = 0;
+        int countRecLog_2 = 0;
+        DateTime log_start_time = DateTime.Now;
+        DateTime log_stop_time = DateTime.Now;
+        bool log_on = false;
+        List<byte> rx_buffer = new List<byte>();
     }
 
     public class SniffArgs

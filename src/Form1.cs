@@ -12,6 +12,198 @@ namespace OBNERO
 {
     public partial class Form1 : Form
     {
+        public Form1()
+        {
+            InitializeComponent();
+
+            // Русский интерфейс только для русской культуры
+            lang_type = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ru" ? 0 : 1;
+
+            uiCAN1Type.SelectedIndex = 0;
+            uiCAN2Type.SelectedIndex = 0;
+            uiBaudrate.SelectedIndex = 0;
+            uiBaudrate2.SelectedIndex = 0;
+            comboBoxScannerSpeedBus1.SelectedIndex = 0;
+            comboBoxScannerSpeedBus2.SelectedIndex = 0;
+
+            // Файлы прошивки из папки программы
+            comboBoxFWFile.Items.Add(lang_type == 0 ? "Выберите файл прошивки" : "Select firmware file");
+            comboBoxFWFile.Items.AddRange(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.bin"));
+            comboBoxFWFile.Items.AddRange(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dfu"));
+            comboBoxFWFile.SelectedIndex = 0;
+
+            comboBoxPort_DropDown(null, null);
+
+            timer_info.Tick -= timer_info_Tick;
+            timer_info.Tick += timer_info_Tick;
+            timer_log.Start();
+
+            ButtonsTurnTo(false);
+            BLEElementsTurnTo(false);
+        }
+
+        private String getTextBoxString(TextBox tbox)
+        {
+            if (tbox.InvokeRequired)
+                return (String)tbox.Invoke(new getTextBoxStringDelegate(getTextBoxString), new object[] { tbox });
+            return tbox.Text;
+        }
+
+        private String getMaskedTextBoxString(MaskedTextBox mtb)
+        {
+            if (mtb.InvokeRequired)
+                return (String)mtb.Invoke(new getMaskedTextBoxStringDelegate(getMaskedTextBoxString), new object[] { mtb });
+            return mtb.Text;
+        }
+
+        private void setTextBoxString(TextBox tbox, String str)
+        {
+            if (tbox.InvokeRequired)
+                tbox.BeginInvoke(new setTextBoxStringDelegate(setTextBoxString), new object[] { tbox, str });
+            else
+                tbox.Text = str;
+        }
+
+        private void setLabelString(Label lbl, String str)
+        {
+            if (lbl.InvokeRequired)
+                lbl.BeginInvoke(new setLabelStringDelegate(setLabelString), new object[] { lbl, str });
+            else
+                lbl.Text = str;
+        }
+
+        private void insertListBoxItem(ListBox lbox, String str)
+        {
+            if (lbox.InvokeRequired)
+                lbox.BeginInvoke(new insertListBoxItemDelegate(insertListBoxItem), new object[] { lbox, str });
+            else
+                lbox.Items.Add(str);
+        }
+
+        private void setCheckBox(CheckBox cbox, Boolean state)
+        {
+            if (cbox.InvokeRequired)
+                cbox.BeginInvoke(new setCheckBoxDelegate(setCheckBox), new object[] { cbox, state });
+            else
+                cbox.Checked = state;
+        }
+
+        private UInt64 GetBitmask(CheckedListBox listBox)
+        {
+            if (listBox.InvokeRequired)
+                return (UInt64)listBox.Invoke(new GetBitmaskDelegate(GetBitmask), new object[] { listBox });
+            UInt64 bitmask = 0;
+            foreach (FlagDisplayItem item in listBox.CheckedItems)
+                bitmask |= (UInt64)item.Flag;
+            return bitmask;
+        }
+
+        private void SetBitmask(CheckedListBox listBox, UInt64 bitmask)
+        {
+            if (listBox.InvokeRequired)
+            {
+                listBox.BeginInvoke(new SetBitmaskDelegate(SetBitmask), new object[] { listBox, bitmask });
+                return;
+            }
+            // Двухбитные флаги отмечаются только когда установлены оба бита
+            for (int i = 0; i < listBox.Items.Count; i++)
+            {
+                UInt64 flag = (UInt64)((FlagDisplayItem)listBox.Items[i]).Flag;
+                listBox.SetItemChecked(i, (bitmask & flag) == flag);
+            }
+        }
+
+        private void ShowMessage(Label label, string text, int seconds)
+        {
+            if (label.InvokeRequired)
+            {
+                label.BeginInvoke(new Action<Label, string, int>(ShowMessage), new object[] { label, text, seconds });
+                return;
+            }
+            label.Text = text;
+            timer_info.Stop();
+            timer_info.Tag = label;
+            timer_info.Interval = seconds * 1000;
+            timer_info.Start();
+        }
+
+        static void timer_info_Tick(object sender, EventArgs e)
+        {
+            timer_info.Stop();
+            ((Label)timer_info.Tag).Text = "";
+        }
+
+        private void send_command(commands cmd, int value)
+        {
+            List<byte> send_buffer = new List<byte>();
+            send_buffer.Add(0xDC); // ID Device: 220
+            send_buffer.Add((byte)device_info.net_addr);
+            send_buffer.Add((byte)cmd);
+            send_buffer.Add(4);
+            send_buffer.AddRange(BitConverter.GetBytes(value));
+            send_frame(send_buffer);
+        }
+
+        /// <summary>
+        /// Adds the crc of the frame built so far, writes it and logs it in listBox1.
+        /// </summary>
+        private void send_frame(List<byte> send_buffer)
+        {
+            send_buffer.Add(crc_calc(send_buffer.ToArray(), (byte)send_buffer.Count));
+            try
+            {
+                serialPort1.Write(send_buffer.ToArray(), 0, send_buffer.Count);
+                insertListBoxItem(listBox1, "TX: " + BitConverter.ToString(send_buffer.ToArray()));
+            }
+            catch
+            {
+                close_port();
+            }
+        }
+
+        private void close_port()
+        {
+            try
+            {
+                serialPort1.Close();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+            }
+            if (InvokeRequired)
+                BeginInvoke(new Action<bool>(ButtonsTurnTo), new object[] { false });
+            else
+                ButtonsTurnTo(false);
+            BLEElementsTurnTo(false);
+        }
+
+        private void comboBoxPort_DropDown(object sender, EventArgs e)
+        {
+            comboBoxPort.Items.Clear();
+            comboBoxPort.Items.AddRange(SerialPort.GetPortNames());
+        }
+
+        private void ButtonOpenPort_Click(object sender, EventArgs e)
+        {
+            if (serialPort1.IsOpen)
+            {
+                waitserialportcount = 0;
+                close_port();
+                return;
+            }
+            try
+            {
+                serialPort1.PortName = comboBoxPort.Text;
+                serialPort1.Open();
+                send_command(commands.CMD_GET_INFO, 0);
+            }
+            catch (Exception ex)
+            {
+                ShowMessage(labelInfo, (lang_type == 0 ? "Ошибка открытия порта: " : "Port open error: ") + ex.Message, 5);
+            }
+        }
+
         /// <summary>
         /// Fills macro_id and macro_msg from the 20 ID/data row pairs and returns a bitmask where
         /// bit i is set only when both row i+1 fields parse as hex. An empty or non-hex ID leaves
