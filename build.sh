@@ -11,3 +11,6 @@ if [ -n "$need" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
 dotnet build -nologo -v q tests >/dev/null
+dotnet build -nologo -v q stubs/device >/dev/null
+mkdir -p stubs/bin
+gcc -shared -fPIC -o stubs/bin/ptyserial.so stubs/ptyserial.c -ldl

@@ -3,7 +3,7 @@
 set -o pipefail
 cd "$(dirname "$0")"
 ./build.sh || exit 1
-xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
+LD_PRELOAD=$PWD/stubs/bin/ptyserial.so xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
     tests/bin/Debug/net48/OBNERO.Tests.dll -parallel none | tee /tmp/obnero-tests.log
 rc=$?
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/obnero-tests.log |
