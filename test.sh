@@ -3,6 +3,10 @@
 set -o pipefail
 cd "$(dirname "$0")"
 ./build.sh || exit 1
+/usr/bin/python3 stubs/smtp.py /tmp/obnero-maildir > /tmp/obnero-smtp.log 2>&1 &
+smtp=$!
+trap 'kill $smtp' EXIT
+for i in $(seq 100); do grep -q ready /tmp/obnero-smtp.log && break; sleep 0.1; done
 LD_PRELOAD=$PWD/stubs/bin/ptyserial.so xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
     tests/bin/Debug/net48/OBNERO.Tests.dll -parallel none | tee /tmp/obnero-tests.log
 rc=$?

@@ -157,7 +157,7 @@ namespace OBNERO
                     setTextBoxString(TextBoxFW, device_info.fw_version);
                     setCheckBox(checkBoxRAW, (device_info.bits & 0x01) != 0);
                     setCheckBox(checkBox48, (device_info.bits & 0x02) != 0);
-                    BeginInvoke(new Action<bool>(ButtonsTurnTo), new object[] { true });
+                    Invoke(new Action<bool>(ButtonsTurnTo), new object[] { true });
                     BLEElementsTurnTo(true);
                     break;
                 case commands.CMD_GET_DATA:

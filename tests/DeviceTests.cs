@@ -28,6 +28,7 @@ namespace OBNERO.Tests
             form.Press("button1");
             form.Press("ButtonReadSettings");
             Assert.True(device.Took("DC-01-00-04-FF-00-00-00"));
+            Ui.Pump(300);
             form.Press("ButtonOpenPort");
             Assert.False(form.Get<System.IO.Ports.SerialPort>("serialPort1").IsOpen);
             Assert.True(Ui.Until(() => !form.Get<Button>("ButtonSaveSettings").Enabled && !form.Get<Button>("buttonSaveBLE").Enabled));

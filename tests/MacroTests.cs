@@ -62,7 +62,7 @@ namespace OBNERO.Tests
             File.Delete(path);
             Ui.AnswerFileDialog(path);
             string message = null;
-            Ui.AnswerMessageBox(text => message = text);
+            Ui.AnswerMessageBox(text => (message = text) != null);
             form.Press("button26");
             var xml = System.Xml.Linq.XDocument.Load(path).Root;
             Assert.Equal("0", xml.Element("SubProgramNumber").Value);
@@ -72,7 +72,7 @@ namespace OBNERO.Tests
             Assert.Equal(20, xml.Elements("MSG").Count());
             Assert.Equal("00000123", xml.Elements("ID").First().Value);
             Assert.Equal("000000000001A2FF", xml.Elements("MSG").First().Value);
-            Assert.NotNull(message);
+            Assert.Equal("Макрос сохранен!", message);
         }
 
         [Fact]
@@ -86,7 +86,7 @@ namespace OBNERO.Tests
                 "Message2Id=-1", "Message2Data=FF",
             });
             Ui.AnswerFileDialog(path);
-            Ui.AnswerMessageBox(text => { });
+            Ui.AnswerMessageBox(text => true);
             form.Press("button27");
             Assert.Equal("100", form.Get<TextBox>("textBoxID1").Text);
             Assert.Equal("01A2FF", Row(form, 1).Text);

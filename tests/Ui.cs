@@ -70,15 +70,18 @@ namespace OBNERO.Tests
         /// <summary>
         /// Answers the next modal window: the answer gets the window and returns true once done.
         /// </summary>
-        public static void Answer(Func<Form, bool> answer)
+        public static System.Windows.Forms.Timer Answer(Func<Form, bool> answer)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
+                timer.Stop();
                 foreach (var window in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                    if (answer(window)) { timer.Stop(); timer.Dispose(); return; }
+                    if (answer(window)) { timer.Dispose(); return; }
+                timer.Start();
             };
             timer.Start();
+            return timer;
         }
 
         /// <summary>Types a path into a file dialog and presses its Save or Open button.</summary>
@@ -92,13 +95,13 @@ namespace OBNERO.Tests
             return true;
         });
 
-        /// <summary>Closes the next message box and hands its text on.</summary>
-        public static void AnswerMessageBox(Action<string> text) => Answer(window =>
+        /// <summary>Closes message boxes and hands their text on, until that returns true.</summary>
+        public static System.Windows.Forms.Timer AnswerMessageBox(Func<string, bool> text) => Answer(window =>
         {
-            if (All(window).Any(c => c is ComboBox)) return false;
-            text(string.Join(" ", All(window).Select(c => c.Text)) + " " + window.Text);
+            var field = window.GetType().GetField("msgbox_text", Any); // Mono's message box
+            if (field == null) return false;
             window.Close();
-            return true;
+            return text((string)field.GetValue(window));
         });
 
         public static System.Collections.Generic.IEnumerable<Control> All(Control parent) =>
