@@ -7,7 +7,8 @@ cd "$(dirname "$0")"
 smtp=$!
 trap 'kill $smtp' EXIT
 for i in $(seq 100); do grep -q ready /tmp/obnero-smtp.log && break; sleep 0.1; done
-LD_PRELOAD=$PWD/stubs/bin/ptyserial.so xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
+packages=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: *//')
+LD_PRELOAD=$PWD/stubs/bin/ptyserial.so timeout 1800 xvfb-run -a mono $packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
     tests/bin/Debug/net48/OBNERO.Tests.dll -parallel none | tee /tmp/obnero-tests.log
 rc=$?
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/obnero-tests.log |

@@ -4,13 +4,14 @@
 # smtp.yandex.ru that Mono trusts (cert-sync --user) and points that name at 127.0.0.1 in
 # /etc/hosts, so the program's own host name reaches it.
 # Usage: smtp.py MAILDIR
-import os, ssl, subprocess, sys, time
+import os, ssl, subprocess, sys, time, warnings
 from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
 from aiosmtpd.smtp import AuthResult
 
 HOST = 'smtp.yandex.ru'
-here = os.path.join(os.path.dirname(os.path.abspath(__file__)), 'bin')
+# Kept beside Mono's own trust store, so every checkout on this machine uses the trusted one.
+here = os.path.expanduser('~/.config/obnero-smtp')
 cert, key = os.path.join(here, 'smtp-cert.pem'), os.path.join(here, 'smtp-key.pem')
 if not os.path.exists(cert):
     os.makedirs(here, exist_ok=True)
@@ -27,6 +28,7 @@ for folder in ('tmp', 'new', 'cur'):
     os.makedirs(os.path.join(sys.argv[1], folder), exist_ok=True)
 
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+warnings.simplefilter('ignore', DeprecationWarning)
 context.minimum_version = ssl.TLSVersion.TLSv1
 context.set_ciphers('DEFAULT:@SECLEVEL=0')
 context.load_cert_chain(cert, key)
