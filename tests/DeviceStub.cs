@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using OBNERO;
 
 namespace OBNERO.Tests
 {
@@ -37,6 +36,16 @@ namespace OBNERO.Tests
 
         /// <summary>True once the stand-in has taken a frame that starts with these bytes.</summary>
         public bool Took(string start) => Ui.Until(() => Received.Any(l => l.StartsWith("RX " + start)));
+
+        /// <summary>True when the stand-in takes no frame while the action runs and a moment after.</summary>
+        public bool TakesNothing(Action action)
+        {
+            Ui.Pump(300);
+            int frames = Received.Count;
+            action();
+            Ui.Pump(500);
+            return frames == Received.Count;
+        }
 
         public Form1 Connect()
         {

@@ -3,14 +3,12 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 namespace OBNERO.Tests
 {
     public class DeviceTests
     {
-        static T Text<T>(Form1 form, string name) where T : Control => form.Get<T>(name);
         static string Box(Form1 form, string name) => form.Get<TextBox>(name).Text;
 
         [Fact]
@@ -49,14 +47,12 @@ namespace OBNERO.Tests
             Assert.True(device.Took("DC-05-00-04")); // and frames now go to address 5
             Ui.Pump(500);
             foreach (var bad in new[] { "300", "" })
-            {
-                int frames = device.Received.Count;
-                address.Text = bad;
-                form.Press("ButtonSetNetAddr");
-                Assert.Equal("Invalid address value [1..254]", form.Get<Label>("labelInfo").Text);
-                Ui.Pump(300);
-                Assert.Equal(frames, device.Received.Count);
-            }
+                Assert.True(device.TakesNothing(() =>
+                {
+                    address.Text = bad;
+                    form.Press("ButtonSetNetAddr");
+                    Assert.Equal("Invalid address value [1..254]", form.Get<Label>("labelInfo").Text);
+                }));
         }
 
         [Fact]

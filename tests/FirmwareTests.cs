@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 namespace OBNERO.Tests
@@ -35,12 +34,11 @@ namespace OBNERO.Tests
         {
             using var device = new DeviceStub();
             using var form = device.Connect();
-            Ui.Pump(300);
-            int frames = device.Received.Count;
-            form.Press("ButtonUpdateFW");
-            Assert.Equal("Select firmware file", form.Get<Label>("labelInfo").Text);
-            Ui.Pump(500);
-            Assert.Equal(frames, device.Received.Count);
+            Assert.True(device.TakesNothing(() =>
+            {
+                form.Press("ButtonUpdateFW");
+                Assert.Equal("Select firmware file", form.Get<Label>("labelInfo").Text);
+            }));
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 namespace OBNERO.Tests

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 namespace OBNERO.Tests

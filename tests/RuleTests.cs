@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 namespace OBNERO.Tests

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 namespace OBNERO.Tests
@@ -28,10 +27,7 @@ namespace OBNERO.Tests
             Assert.True(Ui.Until(() => form.Get<TextBox>("textBoxTx1").Text is string t && t != "" && t != "0"));
             Assert.NotEqual("0", form.Get<TextBox>("textBoxTx2").Text);
             form.Press("ButtonStartTest");
-            Ui.Pump(500);
-            int frames = device.Received.Count;
-            Ui.Pump(500);
-            Assert.Equal(frames, device.Received.Count);
+            Assert.True(device.TakesNothing(() => { }));
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using OBNERO;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
