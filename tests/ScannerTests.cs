@@ -112,7 +112,7 @@ namespace OBNERO.Tests
             });
             form.Press("ButtonScannerSendLog");
             Assert.Equal(new[] { "Select a file to remove!", "Message sent successfully!" }, messages);
-            var mail = File.ReadAllText(Directory.GetFiles(maildir).Except(new string[0]).OrderBy(File.GetLastWriteTime).Last());
+            var mail = File.ReadAllText(Directory.GetFiles(maildir).OrderBy(File.GetLastWriteTime).Last());
             Assert.Equal(mails + 1, Directory.GetFiles(maildir).Length);
             Assert.Contains(logName, mail);
             Assert.Contains("Subject: CAN log", mail);
