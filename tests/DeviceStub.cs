@@ -52,7 +52,7 @@ namespace OBNERO.Tests
             form = Ui.Open();
             form.Get<ComboBox>("comboBoxPort").Text = Port;
             form.Press("ButtonOpenPort");
-            Ui.Until(() => form.Get<TextBox>("TextBoxDevType").Text != "");
+            Ui.Until(() => form.Get<Button>("ButtonSaveSettings").Enabled); // turned on after every info box is set
             return form;
         }
 

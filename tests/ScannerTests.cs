@@ -24,8 +24,7 @@ namespace OBNERO.Tests
             form.Press("ButtonStartTest");
             Assert.True(device.Took("DC-01-23-0C-23-01-00-20-08-07-06-05-04-03-02-01")); // row 1: bit 29
             Assert.True(device.Took("DC-01-23-0C-56-04-00-40-11-00")); // row 11: bit 30
-            Assert.True(Ui.Until(() => form.Get<TextBox>("textBoxTx1").Text is string t && t != "" && t != "0"));
-            Assert.NotEqual("0", form.Get<TextBox>("textBoxTx2").Text);
+            Assert.True(Ui.Until(() => new[] { "textBoxTx1", "textBoxTx2" }.All(name => form.Get<TextBox>(name).Text is string t && t != "" && t != "0")));
             form.Press("ButtonStartTest");
             Assert.True(device.TakesNothing(() => { }));
         }
@@ -56,7 +55,7 @@ namespace OBNERO.Tests
             form.Press("ButtonScannerModeOn");
             Assert.True(Ui.Until(() => f.Get<TextBox>("TextBoxProgNum").Text == "999"));
             form.Press("ButtonScannerStart");
-            Assert.True(Ui.Until(() => Label(f, "labelCountRec") == "3"));
+            Assert.True(Ui.Until(() => Label(f, "labelCountRec") == "3" && Label(f, "labelCountRec1") == "2"));
             form.Press("ButtonScannerStart");
             return device;
         }

@@ -20,6 +20,7 @@ namespace OBNERO.Tests
         public static Form1 Open()
         {
             var form = new Form1();
+            form.Disposed += (s, e) => form.Get<System.Timers.Timer>("timer").Stop();
             form.Show();
             Pump(200);
             return form;
