@@ -279,14 +279,8 @@ namespace OBNERO
             }
 
             int size = Math.Min(update_fw.fragment_size, update_fw.fw_size - update_fw.current_size);
-            List<byte> send_buffer = new List<byte>();
-            send_buffer.Add(0xDC); // ID Device: 220
-            send_buffer.Add((byte)device_info.net_addr);
-            send_buffer.Add((byte)commands.CMD_UPDATE_FW);
-            send_buffer.Add((byte)(4 + size));
-            send_buffer.AddRange(BitConverter.GetBytes(update_fw.current_size));
-            send_buffer.AddRange(update_fw.fileData.Skip(update_fw.current_size).Take(size));
-            send_frame(send_buffer);
+            byte[] fragment = update_fw.fileData.Skip(update_fw.current_size).Take(size).ToArray();
+            send_frame(commands.CMD_UPDATE_FW, BitConverter.GetBytes(update_fw.current_size).Concat(fragment).ToArray());
         }
 
         private void stop_update_fw(string text_ru, string text_en)
@@ -353,16 +347,12 @@ namespace OBNERO
                 return;
             }
             byte[] name = Encoding.ASCII.GetBytes(textBoxNameBLE.Text);
-            List<byte> send_buffer = new List<byte>();
-            send_buffer.Add(0xDC); // ID Device: 220
-            send_buffer.Add((byte)device_info.net_addr);
-            send_buffer.Add((byte)commands.CMD_SET_BLE_PARAM);
-            send_buffer.Add((byte)(13 + name.Length));
-            send_buffer.Add((byte)(checkBoxEnableBLE.Checked ? 1 : 0));
-            send_buffer.AddRange(BitConverter.GetBytes(interval));
-            send_buffer.AddRange(BitConverter.GetBytes(GetBitmask(checkedListBox1)));
-            send_buffer.AddRange(name);
-            send_frame(send_buffer);
+            List<byte> payload = new List<byte>();
+            payload.Add((byte)(checkBoxEnableBLE.Checked ? 1 : 0));
+            payload.AddRange(BitConverter.GetBytes(interval));
+            payload.AddRange(BitConverter.GetBytes(GetBitmask(checkedListBox1)));
+            payload.AddRange(name);
+            send_frame(commands.CMD_SET_BLE_PARAM, payload.ToArray());
         }
 
         private void buttonTestBus_Click(object sender, EventArgs e)

@@ -135,20 +135,21 @@ namespace OBNERO
 
         private void send_command(commands cmd, int value)
         {
+            send_frame(cmd, BitConverter.GetBytes(value));
+        }
+
+        /// <summary>
+        /// Builds the frame (0xDC, network address, command, payload length, payload, crc),
+        /// writes it and logs it in listBox1.
+        /// </summary>
+        private void send_frame(commands cmd, byte[] payload)
+        {
             List<byte> send_buffer = new List<byte>();
             send_buffer.Add(0xDC); // ID Device: 220
             send_buffer.Add((byte)device_info.net_addr);
             send_buffer.Add((byte)cmd);
-            send_buffer.Add(4);
-            send_buffer.AddRange(BitConverter.GetBytes(value));
-            send_frame(send_buffer);
-        }
-
-        /// <summary>
-        /// Adds the crc of the frame built so far, writes it and logs it in listBox1.
-        /// </summary>
-        private void send_frame(List<byte> send_buffer)
-        {
+            send_buffer.Add((byte)payload.Length);
+            send_buffer.AddRange(payload);
             send_buffer.Add(crc_calc(send_buffer.ToArray(), (byte)send_buffer.Count));
             try
             {
