@@ -58,7 +58,6 @@ namespace OBNERO.Tests
 
         public void Dispose()
         {
-            form?.Get<System.Timers.Timer>("timer").Stop();
             form?.Get<System.IO.Ports.SerialPort>("serialPort1").Close();
             foreach (var p in new[] { device, socat })
                 try { p.Kill(); p.WaitForExit(); } catch (InvalidOperationException) { }
