@@ -561,8 +561,8 @@ namespace OBNERO
 
                         // A parse error above leaves the current messages and text boxes
                         // untouched. After this point, a failure in ParseCANMessage leaves a
-                        // partly filled array and the boxes not refreshed, because the catch only
-                        // logs.
+                        // partly filled array and the boxes not refreshed; the catch below tells
+                        // the user.
                         ClearMessages();
 
                         // Ordering by the parsed number puts Message10 after Message9 whatever
@@ -593,8 +593,8 @@ namespace OBNERO
                 }
             }catch(Exception ex)
             {
-                // Load errors are only written to the console; the user gets no message.
                 Console.WriteLine(ex.ToString());
+                MessageBox.Show((lang_type == 0) ? "Ошибка загрузки: " + ex.Message : "Load error: " + ex.Message);
             }
         }
 
@@ -1059,7 +1059,7 @@ namespace OBNERO
                     var mail = new MailMessage();
                     try
                     {
-                        var smtpClient = new SmtpClient("smtp.yandex.ru")
+                        using var smtpClient = new SmtpClient("smtp.yandex.ru")
                         {
                             Port = 587,
                             Credentials = new System.Net.NetworkCredential("support@support-desk.example", "SMTP_PASSWORD_PLACEHOLDER"),

@@ -49,7 +49,7 @@ namespace OBNERO
                 CanParamFlags.CAN_PARAM_ADBL_LVL_PRC => 67,
                 CanParamFlags.CAN_PARAM_ADBL_LVL_LIT => 68,
                 CanParamFlags.CAN_PARAM_ACCEL_POS => 69,
-                CanParamFlags.CAN_PARAM_ENGINE_LOAD => 69,
+                CanParamFlags.CAN_PARAM_ENGINE_LOAD => 70,
                 CanParamFlags.CAN_PARAM_TACHO => 66,
                 CanParamFlags.CAN_PARAM_VAL0 => 210,
                 CanParamFlags.CAN_PARAM_VAL1 => 211,

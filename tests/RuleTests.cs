@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -31,6 +33,8 @@ namespace OBNERO.Tests
         {
             Assert.Equal(57, Form1.FlagDisplayItem.GetTagNumberByFlag(Form1.CanParamFlags.CAN_PARAM_RPM));
             Assert.Equal(-1, Form1.FlagDisplayItem.GetTagNumberByFlag(Form1.CanParamFlags.CAN_PARAM_RPM | Form1.CanParamFlags.CAN_PARAM_TEMP));
+            var tags = Enum.GetValues(typeof(Form1.CanParamFlags)).Cast<Form1.CanParamFlags>().Where(f => f != Form1.CanParamFlags.None).Select(Form1.FlagDisplayItem.GetTagNumberByFlag).ToList();
+            Assert.Equal(tags.Count, tags.Distinct().Count());
         }
     }
 }
