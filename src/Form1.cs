@@ -638,36 +638,36 @@ namespace OBNERO
         /// </summary>
         private byte crc_calc(byte[] data_in, byte number_of_bytes_to_read)
         {
-            byte INIT = 0;
-            byte COUNTER = 0;
+            byte i = 0;
+            byte crc = 0;
 
-            for (INIT = 0; INIT < (number_of_bytes_to_read); INIT++)
+            for (i = 0; i < (number_of_bytes_to_read); i++)
             {
-                byte COUNTER2;
+                byte bits_left;
                 byte Data;
                 byte LastBit;
 
-                Data = data_in[INIT];
+                Data = data_in[i];
 
-                for (COUNTER2 = 8; COUNTER2 > 0; COUNTER2--)
+                for (bits_left = 8; bits_left > 0; bits_left--)
                 {
                     // LastBit is the low bit of the running value XORed with the next data bit.
                     // When it is 1, the value is XORed with 0x18, shifted right, and bit 7 is set.
                     // When it is 0, the value is only shifted.
-                    LastBit = (byte)((COUNTER ^ Data) & 0x01);
+                    LastBit = (byte)((crc ^ Data) & 0x01);
 
                     if (LastBit == 1)
-                        COUNTER = (byte)(COUNTER ^ 0x18);
+                        crc = (byte)(crc ^ 0x18);
 
-                    COUNTER = (byte)((COUNTER >> 1) & 0x7F);
+                    crc = (byte)((crc >> 1) & 0x7F);
 
                     if (LastBit == 1)
-                        COUNTER = (byte)(COUNTER | 0x80);
+                        crc = (byte)(crc | 0x80);
 
                     Data >>= 1;
                 }
             }
-            return COUNTER;
+            return crc;
         }
 
         private void ButtonSetNetAddr_Click(object sender, EventArgs e)
