@@ -310,8 +310,6 @@ namespace OBNERO
         {
             int[] macro_id = new int[MaxMessages];
             ulong[] macro_msg = new ulong[MaxMessages];
-            int bus_count = 128;
-            int cycle_count = 2047 / bus_count;
             List<byte> send_buffer = new List<byte>();
 
             SniffArgs args = (SniffArgs)obj;
