@@ -215,8 +215,8 @@ namespace OBNERO
         /// </summary>
         public delegate String getMaskedTextBoxStringDelegate(MaskedTextBox mtb);
         public delegate String getTextBoxStringDelegate(TextBox tbox);
-        public delegate void insertListBoxItemDelegate(ListBox lbpx, String str);
-        public delegate void insertRichTextBoxItemDelegate(RichTextBox lbpx, String str);
+        public delegate void insertListBoxItemDelegate(ListBox lbox, String str);
+        public delegate void insertRichTextBoxItemDelegate(RichTextBox rtbox, String str);
         public delegate void setCheckBoxDelegate(CheckBox cbox, Boolean state);
         public delegate void setComboBoxSelectedIndexDelegate(ComboBox cbox, int index);
         public delegate void setLabelStringDelegate(Label lbl, String str);
